@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace RenlaLix;
+
+public partial class App : Application
+{
+}
