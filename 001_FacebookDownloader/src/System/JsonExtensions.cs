@@ -12,7 +12,7 @@ namespace System
         /// Downloads synchronously and decodes as UTF-8. WebClient errors propagate to the caller.
         /// Because it lives in namespace System, it is visible wherever System is imported.
         /// </summary>
-        public static JsonObject GetDynamicJsonObject(this Uri uri)
+        public static dynamic GetDynamicJsonObject(this Uri uri)
         {
             using (WebClient wc = new WebClient())
             {
