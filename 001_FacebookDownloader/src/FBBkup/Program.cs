@@ -1,15 +1,24 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
-using FBBkup.Static_Classes;
 
 namespace FBBkup
 {
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new StartForm());
+        }
+    }
+
     public partial class StartForm : Form
     {
         private void DownloadAlbums()
         {
-            string json = string.Format("https://graph.facebook.com/me/albums?fields=id,name,cover_photo,count,updated_time&access_token={0}", _AccessToken);
+            string json = string.Format(GraphUrl + "/me/albums?fields=id,name,cover_photo,count,updated_time&access_token={0}", _AccessToken);
             dynamic results = new Uri(json).GetDynamicJsonObject();
             string totalAlbums = results.data.Count.ToString();
 
@@ -42,12 +51,12 @@ namespace FBBkup
                         // the album-level catch, which skips that album.
                         try
                         {
-                            requestPart = string.Format("https://graph.facebook.com/{0}/photos?limit=0&fields=images&access_token={1}", Helpers.Convert((long)results.data[i].id, true), _AccessToken);
+                            requestPart = string.Format(GraphUrl + "/{0}/photos?limit=0&fields=images&access_token={1}", Helpers.Convert((long)results.data[i].id, true), _AccessToken);
                             resultPart = new Uri(requestPart).GetDynamicJsonObject();
                         }
                         catch
                         {
-                            requestPart = string.Format("https://graph.facebook.com/{0}/photos?limit=0&fields=images&access_token={1}", Helpers.Convert((long)results.data[i].id, false), _AccessToken);
+                            requestPart = string.Format(GraphUrl + "/{0}/photos?limit=0&fields=images&access_token={1}", Helpers.Convert((long)results.data[i].id, false), _AccessToken);
                             resultPart = new Uri(requestPart).GetDynamicJsonObject();
                         }
 

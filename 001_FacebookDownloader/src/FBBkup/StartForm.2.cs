@@ -15,7 +15,7 @@ namespace FBBkup
         /// </summary>
         void DownloadVideos()
         {
-            var root = new Uri("https://graph.facebook.com/me/videos/uploaded?limit=0&fields=name,source&access_token=" + _AccessToken).GetDynamicJsonObject();
+            var root = new Uri(GraphUrl + "/me/videos/uploaded?limit=0&fields=name,source&access_token=" + _AccessToken).GetDynamicJsonObject();
             string total = (root.data.Count).ToString();
             bool isExists = System.IO.Directory.Exists(textBoxSaveLocation.Text + "\\Videos\\");
             if (!isExists)

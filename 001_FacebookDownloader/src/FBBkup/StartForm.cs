@@ -4,6 +4,8 @@ using System.Windows.Forms;
 using System.Collections;
 using SoltaRix.CalvaVio;
 using System.IO;
+using System.Net;
+using Newtonsoft.Json.Linq;
 
 namespace FBBkup
 {
@@ -20,6 +22,8 @@ namespace FBBkup
         private string[] _extendedPermissions = new string[] { "user_about_me", "user_photos", "friends_photos", "user_videos", "user_status" };
         private string _AccessToken = "";
         private bool stop = false;
+        private static readonly string GraphUrl = Environment.GetEnvironmentVariable("FBBKUP_GRAPH_URL") ?? "https://graph.facebook.com";
+        private static readonly string ActivationUrl = Environment.GetEnvironmentVariable("FBBKUP_ACTIVATION_URL") ?? "https://backup-tool.example/api/activate";
 
         private CheckBox checkBoxStatus;
         private GroupBox groupBox1;
@@ -54,7 +58,7 @@ namespace FBBkup
                 _loginDialog.ShowDialog();
                 _AccessToken = _loginDialog.FacebookOAuthResult.AccessToken;
                 Facebook.FacebookClient fb = new Facebook.FacebookClient(_AccessToken);
-                string meString = "https://graph.facebook.com/me?&access_token=" + _AccessToken;
+                string meString = GraphUrl + "/me?&access_token=" + _AccessToken;
                 dynamic me = JsonExtensions.GetDynamicJsonObject(new Uri(meString));
 
                 buttonLogout.Text = "Logout";
@@ -71,6 +75,93 @@ namespace FBBkup
             {
                 textBoxSaveLocation.Text = folderBrowserDialog1.SelectedPath;
             }
+        }
+
+        private void buttonLogout_Click(object sender, EventArgs e)
+        {
+            if (_AccessToken.Length == 0)
+            {
+                FBLogin();
+            }
+            else
+            {
+                _AccessToken = "";
+                labelUser.Text = "";
+                buttonLogout.Text = "Login";
+            }
+        }
+
+        private void buttonStop_Click(object sender, EventArgs e)
+        {
+            stop = true;
+        }
+
+        private void buttonActivate_Click(object sender, EventArgs e)
+        {
+            string code = Microsoft.VisualBasic.Interaction.InputBox("Please enter your activation code:", "Activate").Trim();
+            if (code.Length == 0)
+            {
+                MessageBox.Show("Please enter your activation code!");
+                return;
+            }
+            try
+            {
+                MessageBox.Show(Activate(code));
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Activation failed: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Sends the code to the activation server; only its acceptance sets Activated.
+        /// </summary>
+        private string Activate(string code)
+        {
+            using (WebClient wc = new WebClient())
+            {
+                wc.Headers[HttpRequestHeader.ContentType] = "application/json";
+                try
+                {
+                    JObject answer = JObject.Parse(wc.UploadString(ActivationUrl, new JObject { ["code"] = code }.ToString()));
+                    Activated = (bool?)answer["ok"] == true;
+                    return (string)answer["message"] ?? (Activated ? "Thank you, the software is now activated." : "The activation code was refused.");
+                }
+                catch (WebException ex) when (ex.Response != null)
+                {
+                    using (StreamReader reader = new StreamReader(ex.Response.GetResponseStream()))
+                    {
+                        return (string)JObject.Parse(reader.ReadToEnd())["message"] ?? ex.Message;
+                    }
+                }
+            }
+        }
+
+        private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
+        {
+            if (checkBoxImages.Checked) DownloadAlbums();
+            if (checkBoxVideos.Checked) DownloadVideos();
+            if (checkBoxStatus.Checked) DownloadStatuses();
+        }
+
+        private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            progressBar1.Style = ProgressBarStyle.Blocks;
+            buttonStart.Enabled = true;
+            buttonStop.Enabled = false;
+            if (e.Error != null) SetStatus("Error: " + e.Error.Message);
+            else SetStatus(stop ? "Stopped." : "Finished.");
+        }
+
+        private void SetStatus(string status)
+        {
+            if (labelStatus.InvokeRequired)
+            {
+                labelStatus.Invoke(new Action<string>(SetStatus), status);
+                return;
+            }
+            labelStatus.Text = status;
         }
 
         private void buttonStart_Click(object sender, EventArgs e)
@@ -117,7 +208,7 @@ namespace FBBkup
 
         private void DownloadStatuses()
         {
-            string firstStatusUrl = "https://graph.facebook.com/me/statuses?fields=message&limit=0&access_token=" + _AccessToken;
+            string firstStatusUrl = GraphUrl + "/me/statuses?fields=message&limit=0&access_token=" + _AccessToken;
             dynamic firstStatus = JsonExtensions.GetDynamicJsonObject(new Uri(firstStatusUrl));
             string count = firstStatus.data.Count.ToString();
 
