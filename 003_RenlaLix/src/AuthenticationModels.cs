@@ -35,3 +35,8 @@ public sealed record AuthenticationApiOptions(Uri BaseUri)
 }
 
 public sealed record AuthenticationRequest(string Email, string Password, bool RememberMe);
+
+/// <summary>
+/// SessionToken is set when Ok is true; Message may carry the server's reason either way.
+/// </summary>
+public sealed record AuthenticationResult(bool Ok, string? SessionToken, string? Message);
