@@ -491,5 +491,182 @@ try {
             }
             return false;
         }
+            // ffmpeg.exe beside the program, else on PATH, else null.
+        private static string? ResolveFfmpegPath()
+        {
+            return ResolveTool("ffmpeg.exe");
+        }
+
+        private static string? ResolveTool(string exeName)
+        {
+            var candidates = new[] { AppContext.BaseDirectory }
+                .Concat((Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator));
+            foreach (var dir in candidates)
+            {
+                try
+                {
+                    var path = Path.Combine(dir.Trim().Trim('"'), exeName);
+                    if (File.Exists(path)) return path;
+                }
+                catch { }
+            }
+            return null;
+        }
+
+        // ffprobe's codec name of the first video stream; null when ffprobe is missing or says nothing.
+        private static async Task<string?> ProbeVideoCodecAsync(string filePath)
+        {
+            try
+            {
+                string? ffprobePath = ResolveTool("ffprobe.exe");
+                if (ffprobePath == null) return null;
+                var psi = new System.Diagnostics.ProcessStartInfo
+                {
+                    FileName = ffprobePath,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    UseShellExecute = false,
+                    CreateNoWindow = true
+                };
+                foreach (var arg in new[] { "-v", "error", "-select_streams", "v:0", "-show_entries", "stream=codec_name", "-of", "default=noprint_wrappers=1:nokey=1", filePath })
+                    psi.ArgumentList.Add(arg);
+                using var proc = System.Diagnostics.Process.Start(psi);
+                if (proc == null) return null;
+                var stdoutTask = proc.StandardOutput.ReadToEndAsync();
+                var stderrTask = proc.StandardError.ReadToEndAsync();
+                await Task.WhenAll(stdoutTask, stderrTask);
+                await proc.WaitForExitAsync();
+                var codec = stdoutTask.Result.Trim();
+                return proc.ExitCode == 0 && codec.Length > 0 ? codec : null;
+            }
+            catch { return null; }
+        }
+
+        // An MP4 starts with an "ftyp" box; a file of a few bytes is not a video.
+        private static bool IsLikelyPlayableMp4(string filePath, out string reason)
+        {
+            try
+            {
+                var info = new FileInfo(filePath);
+                if (!info.Exists) { reason = "file missing"; return false; }
+                if (info.Length < 1024) { reason = $"file too small ({info.Length} bytes)"; return false; }
+                var header = new byte[8];
+                using (var fs = File.OpenRead(filePath)) fs.ReadExactly(header);
+                if (System.Text.Encoding.ASCII.GetString(header, 4, 4) != "ftyp") { reason = "no ftyp box at the start"; return false; }
+                reason = "";
+                return true;
+            }
+            catch (Exception ex)
+            {
+                reason = ex.Message;
+                return false;
+            }
+        }
+
+        private void ShowDownloadResult(DownloadStatusControls sc, string status, string? savedPath)
+        {
+            bool ok = IsSuccessfulDownloadStatus(status);
+            sc.StatusValue.Text = status;
+            sc.ProgressBar.IsIndeterminate = false;
+            sc.ProgressBar.Value = ok ? 100 : 0;
+            sc.ProgressPercent.Text = ok ? "100%" : "";
+            sc.SavedFile.Text = savedPath ?? "";
+        }
+
+        // Saves the visible <video>'s http(s) source straight into <folder>\Facebook. False for a
+        // blob: source, no video, or a failed download, so the caller falls back to the API.
+        private async Task<bool> TryDownloadVisibleVideoDirectAsync(WebView2 fbView, CoreWebView2 sc, string? pageUrl, string context)
+        {
+            string? savePath = null;
+            try
+            {
+                string js = "(function(){var vs=Array.from(document.querySelectorAll('video'));var v=vs.find(function(x){var r=x.getBoundingClientRect();return r.width>0&&r.height>0&&r.bottom>0&&r.top<innerHeight;})||vs[0];return v?(v.currentSrc||v.src||''):'';})();";
+                string raw = await ExecuteScriptOnUiThreadAsync(fbView, js);
+                string src = string.IsNullOrEmpty(raw) ? "" : JsonSerializer.Deserialize<string>(raw) ?? "";
+                if (!Regex.IsMatch(src, "^https?://", RegexOptions.IgnoreCase))
+                    return false;
+
+                string folder = Path.Combine(DownloadRootOrDefault(), "Facebook");
+                Directory.CreateDirectory(folder);
+                string name = ExtractReelId(pageUrl) ?? Path.GetFileNameWithoutExtension(new Uri(src).AbsolutePath);
+                name = string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+                string path = Path.Combine(folder, (name.Length == 0 ? "video" : name) + ".mp4");
+                string status = "File already downloaded";
+                if (!File.Exists(path))
+                {
+                    statusControls.StatusValue.Text = "Downloading...";
+                    statusControls.ProgressBar.IsIndeterminate = true;
+                    savePath = path;
+                    using (var client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) })
+                    using (var resp = await client.GetAsync(src, HttpCompletionOption.ResponseHeadersRead))
+                    {
+                        resp.EnsureSuccessStatusCode();
+                        using var fs = File.Create(path);
+                        await resp.Content.CopyToAsync(fs);
+                    }
+                    savePath = null;
+                    await NormalizeToWindowsMp4Async(path, statusControls, context);
+                    status = "Download Complete";
+                }
+                cachedVideoUrl = status;
+                cachedSavedPath = path;
+                ShowDownloadResult(statusControls, status, path);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"[{context}] Direct download failed: " + ex.Message);
+                // A partial file would later pass for an earlier download.
+                try { if (savePath != null) File.Delete(savePath); } catch { }
+                return false;
+            }
+        }
+
+        // Posts the reel to the download API (POST /api/download) and shows its answer. The status
+        // goes to cachedVideoUrl and the saved path to cachedSavedPath, which AutoDownloadLoop reads.
+        private async Task DownloadCurrentForAsync(CoreWebView2 sc, WebView2 fbView, ComboBox comboQuality, string? sourceUrl = null)
+        {
+            var controls = statusControls;
+            cachedVideoUrl = null;
+            cachedSavedPath = null;
+            try
+            {
+                string url = string.IsNullOrWhiteSpace(sourceUrl) ? await GetBestDownloadSourceUrlAsync(fbView) : sourceUrl;
+                string quality = (comboQuality.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "best";
+                string folder = Path.Combine(DownloadRootOrDefault(), "Facebook");
+                controls.CreatorValue.Text = sc.DocumentTitle;
+                controls.CurrentReelValue.Text = ExtractReelId(url) ?? url;
+                controls.QualityValue.Text = quality;
+                controls.SaveFolderValue.Text = folder;
+                controls.StatusValue.Text = "Downloading...";
+                controls.ProgressBar.IsIndeterminate = true;
+                controls.ProgressPercent.Text = "";
+
+                using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+                var body = JsonSerializer.Serialize(new { url, quality, outputDir = folder });
+                using var resp = await client.PostAsync($"http://127.0.0.1:{apiPort}/api/download", new StringContent(body, System.Text.Encoding.UTF8, "application/json"));
+                string? status = null;
+                string? saved = null;
+                try
+                {
+                    using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
+                    if (doc.RootElement.TryGetProperty("status", out var statusEl)) status = statusEl.GetString();
+                    if (doc.RootElement.TryGetProperty("savedPath", out var savedEl)) saved = savedEl.GetString();
+                }
+                catch (JsonException) { }
+                status ??= $"Error: HTTP {(int)resp.StatusCode}";
+
+                if (IsSuccessfulDownloadStatus(status) && !string.IsNullOrEmpty(saved))
+                    await NormalizeToWindowsMp4Async(saved, controls, "Download");
+                cachedVideoUrl = status;
+                cachedSavedPath = saved;
+                ShowDownloadResult(controls, status, saved);
+            }
+            catch (Exception ex)
+            {
+                cachedVideoUrl = "Error: " + ex.Message;
+                ShowDownloadResult(controls, cachedVideoUrl, null);
+            }
+        }
     }
 }
