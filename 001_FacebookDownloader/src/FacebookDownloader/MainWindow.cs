@@ -491,7 +491,8 @@ try {
             }
             return false;
         }
-            // ffmpeg.exe beside the program, else on PATH, else null.
+
+        // ffmpeg.exe beside the program, else on PATH, else null.
         private static string? ResolveFfmpegPath()
         {
             return ResolveTool("ffmpeg.exe");
@@ -586,7 +587,7 @@ try {
                 if (!Regex.IsMatch(src, "^https?://", RegexOptions.IgnoreCase))
                     return false;
 
-                string folder = Path.Combine(DownloadRootOrDefault(), "Facebook");
+                string folder = SaveFolder();
                 Directory.CreateDirectory(folder);
                 string name = ExtractReelId(pageUrl) ?? Path.GetFileNameWithoutExtension(new Uri(src).AbsolutePath);
                 name = string.Concat(name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
@@ -633,7 +634,7 @@ try {
             {
                 string url = string.IsNullOrWhiteSpace(sourceUrl) ? await GetBestDownloadSourceUrlAsync(fbView) : sourceUrl;
                 string quality = (comboQuality.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "best";
-                string folder = Path.Combine(DownloadRootOrDefault(), "Facebook");
+                string folder = SaveFolder();
                 controls.CreatorValue.Text = sc.DocumentTitle;
                 controls.CurrentReelValue.Text = ExtractReelId(url) ?? url;
                 controls.QualityValue.Text = quality;

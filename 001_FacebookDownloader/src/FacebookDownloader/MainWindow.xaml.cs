@@ -39,7 +39,7 @@ namespace FacebookDownloader
                 ProgressPercent = progressPercent,
                 SavedFile = savedFile
             };
-            saveFolderValue.Text = Path.Combine(DownloadRootOrDefault(), "Facebook");
+            saveFolderValue.Text = SaveFolder();
         }
 
         private async void Window_Loaded(object sender, RoutedEventArgs e)
@@ -122,13 +122,14 @@ namespace FacebookDownloader
             if (dialog.ShowDialog(this) == true)
             {
                 downloadRoot = dialog.FolderName;
-                saveFolderValue.Text = Path.Combine(downloadRoot, "Facebook");
+                saveFolderValue.Text = SaveFolder();
             }
         }
 
-        private string DownloadRootOrDefault()
+        // <download root>\Facebook, where every download is saved.
+        private string SaveFolder()
         {
-            return downloadRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            return Path.Combine(downloadRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"), "Facebook");
         }
 
         private void SetAutoUi(string status)
