@@ -72,22 +72,32 @@ public class StartFormTests
         return form;
     }
 
-    [Fact]
-    public void LoginShowsTheUserAndLogoutClearsIt()
+    // Presses Login and types the token into the login dialog once it opens.
+    private static void Login(StartForm form, string token)
     {
-        var form = new StartForm();
         var timer = new Timer { Interval = 200 };
         timer.Tick += (s, e) =>
         {
             var dialog = Application.OpenForms.OfType<FacebookLoginDialog>().FirstOrDefault();
             if (dialog == null) return;
             timer.Stop();
-            dialog.Controls.OfType<TextBox>().Single().Text = Token;
+            dialog.Controls.OfType<TextBox>().Single().Text = token;
             ((Button)dialog.AcceptButton).PerformClick();
         };
         timer.Start();
+        Call(form, "buttonLogout_Click", Field(form, "buttonLogout"), EventArgs.Empty);
+    }
+
+    [Fact]
+    public void LoginShowsTheUserAndLogoutClearsIt()
+    {
+        var form = new StartForm();
         var button = (Button)Field(form, "buttonLogout");
-        Call(form, "buttonLogout_Click", button, EventArgs.Empty);
+        Login(form, "wrong");
+        Assert.Equal("", Field(form, "_AccessToken"));
+        Assert.Equal("Login", button.Text);
+
+        Login(form, Token);
         Assert.Equal("Welcome: Ann Smith", ((Label)Field(form, "labelUser")).Text);
         Assert.Equal("Logout", button.Text);
 

@@ -56,10 +56,11 @@ namespace FBBkup
             {
                 FacebookLoginDialog _loginDialog = new FacebookLoginDialog(_appId, _extendedPermissions);
                 _loginDialog.ShowDialog();
-                _AccessToken = _loginDialog.FacebookOAuthResult.AccessToken;
-                Facebook.FacebookClient fb = new Facebook.FacebookClient(_AccessToken);
-                string meString = GraphUrl + "/me?&access_token=" + _AccessToken;
+                string token = _loginDialog.FacebookOAuthResult.AccessToken;
+                Facebook.FacebookClient fb = new Facebook.FacebookClient(token);
+                string meString = GraphUrl + "/me?&access_token=" + token;
                 dynamic me = JsonExtensions.GetDynamicJsonObject(new Uri(meString));
+                _AccessToken = token;
 
                 buttonLogout.Text = "Logout";
                 labelUser.Text = "Welcome: " + me.name;
