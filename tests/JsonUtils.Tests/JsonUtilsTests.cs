@@ -9,14 +9,16 @@ public class JsonUtilsTests
     [Fact]
     public void JsonIsReadThroughMembersIndexersAndEnumeration()
     {
-        dynamic o = JsonObject.GetDynamicJsonObject("{\"name\":\"Ann\",\"age\":\"42\",\"items\":[{\"id\":1},{\"id\":2}],\"tags\":[\"a\",\"b\"]}");
+        dynamic o = JsonObject.GetDynamicJsonObject("{\"name\":\"Ann\",\"age\":\"42\",\"ratio\":1.5,\"id\":\"10150146071791729\",\"items\":[{\"id\":1},{\"id\":2}],\"tags\":[\"a\",\"b\"]}");
         Assert.Equal("Ann", (string)o.name);
         Assert.Equal(42, (int)o.age);
+        Assert.Equal(1.5, (double)o.ratio);
+        Assert.Equal(10150146071791729L, (long)o.id);
         Assert.Equal(2, (int)o.items.Count);
         Assert.Equal(2, (int)o.items[1].id);
         Assert.Equal(1, (int)o["items[0].id"]);
         Assert.Null(o.missing);
-        Assert.True((bool)o["missing"]);
+        Assert.Null(o["missing"]);
         var tags = new List<object>();
         foreach (var t in o.tags) tags.Add(t);
         Assert.Equal(new object[] { "a", "b" }, tags);

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Dynamic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -55,8 +56,8 @@ namespace JsonUtils
                 // wrapped token is not an object, jObj is null and this throws.
                 JObject jObj = this._object as JObject;
                 var jObject = jObj.SelectToken(s);
-                // A path that matches nothing yields true, not null.
-                if (jObject == null) return true;
+                // A path that matches nothing yields null.
+                if (jObject == null) return null;
                 if (jObject is JValue) return GetValue(jObject);
                 return new JsonObject(jObject);
             }
@@ -117,16 +118,19 @@ namespace JsonUtils
         }
 
         /// <summary>
-        /// Parse order decides the type: Int32, then DateTime, then double, then the raw string.
-        /// For example "42" becomes int 42. Parsing uses the current culture.
+        /// Parse order decides the type: Int32, then Int64, then DateTime (unless the text is a
+        /// decimal number), then double, then the raw string. For example "42" becomes int 42 and
+        /// "1.5" double 1.5. Parsing uses the current culture.
         /// </summary>
         private object GetValue(object obj)
         {
             string tmp = ((JValue)obj).ToString();
             int intResult;
             if (Int32.TryParse(tmp, out intResult)) return intResult;
+            long longResult;
+            if (Int64.TryParse(tmp, out longResult)) return longResult;
             DateTime dateResult;
-            if (DateTime.TryParse(tmp, out dateResult)) return dateResult;
+            if (!Double.TryParse(tmp, NumberStyles.Float, CultureInfo.CurrentCulture, out _) && DateTime.TryParse(tmp, out dateResult)) return dateResult;
             double doubleResult;
             if (Double.TryParse(tmp, out doubleResult)) return doubleResult;
             return tmp;
