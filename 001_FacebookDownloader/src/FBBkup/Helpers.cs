@@ -39,16 +39,16 @@ namespace FBBkup
             // Timeout is in milliseconds: 20000 is 20 seconds.
             HttpWReq.Timeout = 20000;
 
-            WebResponse myResp = HttpWReq.GetResponse();
-
-            Stream tempStream = myResp.GetResponseStream();
-            // The response is decoded as an image before anything is written, so a body that is
-            // not an image throws and leaves no file.
-            System.Drawing.Image p = System.Drawing.Image.FromStream(tempStream);
-            p.Save(SaveFileName);
-
-           myResp.Close();
-           myResp.Close();
+            using (WebResponse myResp = HttpWReq.GetResponse())
+            {
+                Stream tempStream = myResp.GetResponseStream();
+                // The response is decoded as an image before anything is written, so a body that
+                // is not an image throws and leaves no file.
+                using (System.Drawing.Image p = System.Drawing.Image.FromStream(tempStream))
+                {
+                    p.Save(SaveFileName);
+                }
+            }
         }
 
         public static string GetVideoExtension(string s)
