@@ -174,8 +174,7 @@ namespace FacebookDownloader
                         // made against an empty value.
                         if (!string.IsNullOrEmpty(newUnique)) prevUnique = newUnique;
                         // The failure counter is shared by "could not move" and "could not
-                        // download". Any successful move resets it.
-                        consecutiveFailures = 0;
+                        // download". Only a saved reel resets it.
 
                         try
                         {
@@ -204,6 +203,7 @@ namespace FacebookDownloader
                                     try { onReelProcessed?.Invoke(true); } catch { }
                                     savedFilesThisSession.Add(saved);
                                     downloadedCount++;
+                                    consecutiveFailures = 0;
                                     Console.WriteLine($"[AutoDownload] DownloadedCount={downloadedCount} Saved={saved} (Direct fast-path)");
                                     try
                                     {
@@ -279,6 +279,7 @@ namespace FacebookDownloader
                                 try { onReelProcessed?.Invoke(true); } catch { }
                                 savedFilesThisSession.Add(savedPath);
                                 downloadedCount++;
+                                consecutiveFailures = 0;
                                 Console.WriteLine($"[AutoDownload] DownloadedCount={downloadedCount} Saved={savedPath}");
                                 try
                                 {
