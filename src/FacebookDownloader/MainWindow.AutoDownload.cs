@@ -26,7 +26,7 @@ namespace FacebookDownloader
         /// no limit), or until three failures in a row. The finally block always clears autoRunning
         /// and autoCts, so a new run can start once this one has ended.
         /// </summary>
-        private async Task AutoDownloadLoop(CoreWebView2 sc, WebView2 fbView, ComboBox comboQuality, CancellationToken ct, int maxDownloads = -1, Action<bool>? onReelProcessed = null)
+        private async Task AutoDownloadLoop(CoreWebView2 coreWebView, WebView2 fbView, ComboBox comboQuality, CancellationToken ct, int maxDownloads = -1, Action<bool>? onReelProcessed = null)
         {
             try
             {
@@ -64,8 +64,8 @@ namespace FacebookDownloader
                 {
                     initialVideoUrl = await GetBestDownloadSourceUrlAsync(fbView);
                     // The fast path reports its result only through cachedSavedPath and
-                    // cachedVideoUrl, which are read on the UI thread below.
-                    initialDirectOk = await TryDownloadVisibleVideoDirectAsync(fbView, sc, initialVideoUrl, "Auto initial direct fast-path");
+                    // cachedDownloadStatus, which are read on the UI thread below.
+                    initialDirectOk = await TryDownloadVisibleVideoDirectAsync(fbView, coreWebView, initialVideoUrl, "Auto initial direct fast-path");
                 }
                 catch (Exception ex) { Console.WriteLine("[AutoDownload] Initial direct fast-path error: " + ex.Message); }
                 if (initialDirectOk)
@@ -73,12 +73,9 @@ namespace FacebookDownloader
                     string? saved = null;
                     string? status = null;
                     try { saved = Dispatcher.Invoke(() => cachedSavedPath); } catch { }
-                    // cachedVideoUrl holds the status text here, not a URL. It is checked for
-                    // completion wording.
-                    try { status = Dispatcher.Invoke(() => cachedVideoUrl); } catch { }
-                    bool init = IsSuccessfulDownloadStatus(status) && !string.IsNullOrWhiteSpace(saved) && !savedFilesThisSession.Contains(saved);
-                    initialReelDownloaded = init;
-                    if (init)
+                    try { status = Dispatcher.Invoke(() => cachedDownloadStatus); } catch { }
+                    initialReelDownloaded = IsSuccessfulDownloadStatus(status) && !string.IsNullOrWhiteSpace(saved) && !savedFilesThisSession.Contains(saved);
+                    if (initialReelDownloaded)
                     {
                         // The callback is wrapped so an exception in the caller cannot stop the
                         // run.
@@ -105,15 +102,14 @@ namespace FacebookDownloader
                     Dispatcher.Invoke(() => fbView.CoreWebView2.ExecuteScriptAsync("try{localStorage.removeItem('fb_downloader_status');localStorage.removeItem('fb_downloader_saved');}catch(e){}"));
                     // DownloadCurrentForAsync is started on the UI thread. Unwrap makes this await
                     // the inner task, not just the dispatch.
-                    await fbView.Dispatcher.InvokeAsync(async () => await DownloadCurrentForAsync(sc, fbView, comboQuality)).Task.Unwrap();
+                    await fbView.Dispatcher.InvokeAsync(async () => await DownloadCurrentForAsync(coreWebView, fbView, comboQuality)).Task.Unwrap();
 
                     string? saved2 = null;
                     string? status2 = null;
                     try { saved2 = Dispatcher.Invoke(() => cachedSavedPath); } catch { }
-                    try { status2 = Dispatcher.Invoke(() => cachedVideoUrl); } catch { }
-                    bool init2 = IsSuccessfulDownloadStatus(status2) && !string.IsNullOrWhiteSpace(saved2) && !savedFilesThisSession.Contains(saved2);
-                    initialReelDownloaded = init2;
-                    if (init2)
+                    try { status2 = Dispatcher.Invoke(() => cachedDownloadStatus); } catch { }
+                    initialReelDownloaded = IsSuccessfulDownloadStatus(status2) && !string.IsNullOrWhiteSpace(saved2) && !savedFilesThisSession.Contains(saved2);
+                    if (initialReelDownloaded)
                     {
                         try { onReelProcessed?.Invoke(true); } catch { }
                         savedFilesThisSession.Add(saved2);
@@ -184,7 +180,7 @@ namespace FacebookDownloader
                             try
                             {
                                 directVideoUrl = await GetBestDownloadSourceUrlAsync(fbView);
-                                directOk = await TryDownloadVisibleVideoDirectAsync(fbView, sc, directVideoUrl, "Auto post-next direct fast-path");
+                                directOk = await TryDownloadVisibleVideoDirectAsync(fbView, coreWebView, directVideoUrl, "Auto post-next direct fast-path");
                             }
                             catch (Exception ex) { Console.WriteLine("[AutoDownload] Direct fast-path error: " + ex.Message); }
                             if (directOk)
@@ -192,7 +188,7 @@ namespace FacebookDownloader
                                 string? saved = null;
                                 string? status = null;
                                 try { saved = Dispatcher.Invoke(() => cachedSavedPath); } catch { }
-                                try { status = Dispatcher.Invoke(() => cachedVideoUrl); } catch { }
+                                try { status = Dispatcher.Invoke(() => cachedDownloadStatus); } catch { }
                                 // This fast path accepts only "Download Complete". The helper
                                 // retries below also accept "already downloaded".
                                 bool good = !string.IsNullOrEmpty(saved) && !string.IsNullOrEmpty(status) && status.IndexOf("Download Complete", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -245,11 +241,11 @@ namespace FacebookDownloader
                                 // that try.
                                 try { Dispatcher.Invoke(() => fbView.CoreWebView2.ExecuteScriptAsync("try{localStorage.removeItem('fb_downloader_status');localStorage.removeItem('fb_downloader_saved');}catch(e){}")); } catch { }
                                 Console.WriteLine($"[AutoDownload] Starting DownloadCurrentForAsync attempt {attempt}/3 on UI thread...");
-                                await fbView.Dispatcher.InvokeAsync(async () => await DownloadCurrentForAsync(sc, fbView, comboQuality, readyUrl)).Task.Unwrap();
+                                await fbView.Dispatcher.InvokeAsync(async () => await DownloadCurrentForAsync(coreWebView, fbView, comboQuality, readyUrl)).Task.Unwrap();
                                 Console.WriteLine($"[AutoDownload] DownloadCurrentForAsync attempt {attempt}/3 completed.");
                                 string? status = null;
                                 string? saved = null;
-                                try { status = Dispatcher.Invoke(() => cachedVideoUrl); } catch { }
+                                try { status = Dispatcher.Invoke(() => cachedDownloadStatus); } catch { }
                                 try { saved = Dispatcher.Invoke(() => cachedSavedPath); } catch { }
                                 bool ok = !string.IsNullOrEmpty(status) && (status.IndexOf("Download Complete", StringComparison.OrdinalIgnoreCase) >= 0 || status.IndexOf("already downloaded", StringComparison.OrdinalIgnoreCase) >= 0);
                                 if (ok && !string.IsNullOrEmpty(saved))
@@ -270,7 +266,7 @@ namespace FacebookDownloader
                             // The cached values are read again rather than reused from the loop,
                             // so a run of three failed tries is still judged on the latest state.
                             try { savedPath = Dispatcher.Invoke(() => cachedSavedPath); } catch { savedPath = null; }
-                            try { finalStatus = Dispatcher.Invoke(() => cachedVideoUrl); } catch { finalStatus = null; }
+                            try { finalStatus = Dispatcher.Invoke(() => cachedDownloadStatus); } catch { finalStatus = null; }
                             bool okFinal = !string.IsNullOrEmpty(finalStatus) && (finalStatus.IndexOf("Download Complete", StringComparison.OrdinalIgnoreCase) >= 0 || finalStatus.IndexOf("already downloaded", StringComparison.OrdinalIgnoreCase) >= 0);
                             // An "already downloaded" status for a path saved earlier in this run
                             // counts as a failure, because the path is already in the set.

@@ -382,7 +382,7 @@ try {
 
                 Console.WriteLine("[AutoDownload] ClickNext decoded: " + res);
 
-                bool foundE = false;
+                bool found = false;
                 bool clicked = false;
                 // parse JSON when possible
                 try
@@ -390,12 +390,12 @@ try {
                     // A null or empty result parses as "{}", which leaves found and clicked false.
                     using var docClick = System.Text.Json.JsonDocument.Parse(string.IsNullOrEmpty(res) ? "{}" : res);
                     var rootClick = docClick.RootElement;
-                    if (rootClick.TryGetProperty("found", out var fEl)) foundE = fEl.GetBoolean();
+                    if (rootClick.TryGetProperty("found", out var fEl)) found = fEl.GetBoolean();
                     if (rootClick.TryGetProperty("clicked", out var cEl)) clicked = cEl.GetBoolean();
                 }
                 catch { clicked = res?.ToLower().Contains("true") ?? false; }
 
-                Console.WriteLine($"[AutoDownload] Next found={foundE} clicked={clicked}");
+                Console.WriteLine($"[AutoDownload] Next found={found} clicked={clicked}");
 
                 // The second attempt skips click() and goes straight to dispatching the event.
                 // Only this attempt's result decides whether clicked is true.
@@ -576,7 +576,7 @@ try {
 
         // Saves the visible <video>'s http(s) source straight into <folder>\Facebook. False for a
         // blob: source, no video, or a failed download, so the caller falls back to the API.
-        private async Task<bool> TryDownloadVisibleVideoDirectAsync(WebView2 fbView, CoreWebView2 sc, string? pageUrl, string context)
+        private async Task<bool> TryDownloadVisibleVideoDirectAsync(WebView2 fbView, CoreWebView2 coreWebView, string? pageUrl, string context)
         {
             string? savePath = null;
             try
@@ -609,7 +609,7 @@ try {
                     await NormalizeToWindowsMp4Async(path, statusControls, context);
                     status = "Download Complete";
                 }
-                cachedVideoUrl = status;
+                cachedDownloadStatus = status;
                 cachedSavedPath = path;
                 ShowDownloadResult(statusControls, status, path);
                 return true;
@@ -624,18 +624,19 @@ try {
         }
 
         // Posts the reel to the download API (POST /api/download) and shows its answer. The status
-        // goes to cachedVideoUrl and the saved path to cachedSavedPath, which AutoDownloadLoop reads.
-        private async Task DownloadCurrentForAsync(CoreWebView2 sc, WebView2 fbView, ComboBox comboQuality, string? sourceUrl = null)
+        // goes to cachedDownloadStatus and the saved path to cachedSavedPath, which AutoDownloadLoop
+        // reads.
+        private async Task DownloadCurrentForAsync(CoreWebView2 coreWebView, WebView2 fbView, ComboBox comboQuality, string? sourceUrl = null)
         {
             var controls = statusControls;
-            cachedVideoUrl = null;
+            cachedDownloadStatus = null;
             cachedSavedPath = null;
             try
             {
                 string url = string.IsNullOrWhiteSpace(sourceUrl) ? await GetBestDownloadSourceUrlAsync(fbView) : sourceUrl;
                 string quality = (comboQuality.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "best";
                 string folder = SaveFolder();
-                controls.CreatorValue.Text = sc.DocumentTitle;
+                controls.CreatorValue.Text = coreWebView.DocumentTitle;
                 controls.CurrentReelValue.Text = ExtractReelId(url) ?? url;
                 controls.QualityValue.Text = quality;
                 controls.SaveFolderValue.Text = folder;
@@ -659,14 +660,14 @@ try {
 
                 if (IsSuccessfulDownloadStatus(status) && !string.IsNullOrEmpty(saved))
                     await NormalizeToWindowsMp4Async(saved, controls, "Download");
-                cachedVideoUrl = status;
+                cachedDownloadStatus = status;
                 cachedSavedPath = saved;
                 ShowDownloadResult(controls, status, saved);
             }
             catch (Exception ex)
             {
-                cachedVideoUrl = "Error: " + ex.Message;
-                ShowDownloadResult(controls, cachedVideoUrl, null);
+                cachedDownloadStatus = "Error: " + ex.Message;
+                ShowDownloadResult(controls, cachedDownloadStatus, null);
             }
         }
     }

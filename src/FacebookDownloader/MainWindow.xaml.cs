@@ -20,7 +20,7 @@ namespace FacebookDownloader
         // Chosen with the save-folder button; null keeps the default of the user's Downloads folder.
         private string? downloadRoot;
         // Set by each download: the status text of the last download and the path it saved.
-        private string? cachedVideoUrl;
+        private string? cachedDownloadStatus;
         private string? cachedSavedPath;
         private readonly DownloadStatusControls statusControls;
 
