@@ -55,7 +55,7 @@ namespace FBBkup
         {
             try
             {
-                return s.Split('?')[0].Substring(s.Split('?')[0].Length - 3, 3); ;
+                return s.Split('?')[0].Substring(s.Split('?')[0].Length - 3, 3);
             }
             catch
             {

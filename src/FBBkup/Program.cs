@@ -18,8 +18,8 @@ namespace FBBkup
     {
         private void DownloadAlbums()
         {
-            string json = string.Format(GraphUrl + "/me/albums?fields=id,name,cover_photo,count,updated_time&access_token={0}", _AccessToken);
-            dynamic results = new Uri(json).GetDynamicJsonObject();
+            string albumsUrl = string.Format(GraphUrl + "/me/albums?fields=id,name,cover_photo,count,updated_time&access_token={0}", _AccessToken);
+            dynamic results = new Uri(albumsUrl).GetDynamicJsonObject();
             string totalAlbums = results.data.Count.ToString();
 
             if (!Directory.Exists(textBoxSaveLocation.Text + "\\Albums\\"))

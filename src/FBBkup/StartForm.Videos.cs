@@ -17,8 +17,7 @@ namespace FBBkup
         {
             var root = new Uri(GraphUrl + "/me/videos/uploaded?limit=0&fields=name,source&access_token=" + _AccessToken).GetDynamicJsonObject();
             string total = (root.data.Count).ToString();
-            bool isExists = System.IO.Directory.Exists(textBoxSaveLocation.Text + "\\Videos\\");
-            if (!isExists)
+            if (!System.IO.Directory.Exists(textBoxSaveLocation.Text + "\\Videos\\"))
                 System.IO.Directory.CreateDirectory(textBoxSaveLocation.Text + "\\Videos\\");
             for (int i = 0; i < root.data.Count; i++)
             {

@@ -209,9 +209,9 @@ namespace FBBkup
 
         private void DownloadStatuses()
         {
-            string firstStatusUrl = GraphUrl + "/me/statuses?fields=message&limit=0&access_token=" + _AccessToken;
-            dynamic firstStatus = JsonExtensions.GetDynamicJsonObject(new Uri(firstStatusUrl));
-            string count = firstStatus.data.Count.ToString();
+            string statusesUrl = GraphUrl + "/me/statuses?fields=message&limit=0&access_token=" + _AccessToken;
+            dynamic statuses = JsonExtensions.GetDynamicJsonObject(new Uri(statusesUrl));
+            string count = statuses.data.Count.ToString();
 
             string data = "";
 
@@ -223,7 +223,7 @@ namespace FBBkup
             #region Parse Status
             // The loop bound is the number of items returned by the request, while count is only
             // used as display text for progress messages.
-            for (int i = 0; i < firstStatus.data.Count; i++)
+            for (int i = 0; i < statuses.data.Count; i++)
             {
                 // When stop is set, the remaining iterations do nothing, so whatever has been
                 // collected so far is still written to the file below.
@@ -237,8 +237,8 @@ namespace FBBkup
                         {
                         SetStatus("Processing status " + (i + 1).ToString() + " of " + count + ".");
 
-                        string message = firstStatus.data[i].message.ToString();
-                        string date_time = firstStatus.data[i].updated_time.ToString();
+                        string message = statuses.data[i].message.ToString();
+                        string date_time = statuses.data[i].updated_time.ToString();
                         // For example, "2011-03-05T14:20:00+0000" becomes "2011-03-05 14:20:00".
                         date_time = date_time.Replace("+0000", String.Empty).Replace("T", " ");
                         data = data + date_time + " " + message + Environment.NewLine + "-----------------------------------------------------" + Environment.NewLine;
