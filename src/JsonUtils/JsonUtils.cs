@@ -225,24 +225,24 @@ namespace JsonUtils
                 obj.Add(attribute.Name.LocalName, attribute.Value);
             }
             
-            foreach (var element in node.Elements().GroupBy((x) => x.Name.LocalName))
+            foreach (var group in node.Elements().GroupBy((x) => x.Name.LocalName))
             {
-                String name = element.ElementAt(0).Name.LocalName;
+                String name = group.ElementAt(0).Name.LocalName;
                 // A name that occurs once becomes an object. Only repeated names become arrays, so
                 // the shape depends on the count.
-                if (element.Count() > 1)
+                if (group.Count() > 1)
                 {
                     JArray array = new JArray();
-                    foreach (var element_ in element)
+                    foreach (var element in group)
                     {
-                        array.Add(XmlToJObject(element_));
+                        array.Add(XmlToJObject(element));
                     }
 
                     obj.Add(name, array);
                 }
                 else
                 {
-                    obj.Add(name, XmlToJObject(element.ElementAt(0)));
+                    obj.Add(name, XmlToJObject(group.ElementAt(0)));
                 }
             }
 
