@@ -55,11 +55,11 @@ namespace JsonUtils
                 // The key is passed to SelectToken, so it may be a path such as "a.b[0]". If the
                 // wrapped token is not an object, jObj is null and this throws.
                 JObject jObj = this._object as JObject;
-                var jObject = jObj.SelectToken(s);
+                var token = jObj.SelectToken(s);
                 // A path that matches nothing yields null.
-                if (jObject == null) return null;
-                if (jObject is JValue) return GetValue(jObject);
-                return new JsonObject(jObject);
+                if (token == null) return null;
+                if (token is JValue) return GetValue(token);
+                return new JsonObject(token);
             }
         }
 
@@ -70,12 +70,12 @@ namespace JsonUtils
                 // Only arrays can be indexed by number. An index outside the array throws from
                 // JArray.
                 if (!(this._object is JArray)) return null;
-                var jObject = (this._object as JArray)[i];
-                if (jObject is JValue)
+                var token = (this._object as JArray)[i];
+                if (token is JValue)
                 {
-                    return GetValue(jObject);
+                    return GetValue(token);
                 }
-                return new JsonObject(jObject);
+                return new JsonObject(token);
             }
         }
 
@@ -109,11 +109,11 @@ namespace JsonUtils
                 return true;
             }
             JObject jObj = this._object as JObject;
-            var jObject = jObj.SelectToken(binder.Name);
+            var token = jObj.SelectToken(binder.Name);
             // A missing member gives null and still returns true, so dynamic binding never fails.
-            if (jObject == null) return true;
-            if (jObject is JValue) result = GetValue(jObject);
-            else result = new JsonObject(jObject);
+            if (token == null) return true;
+            if (token is JValue) result = GetValue(token);
+            else result = new JsonObject(token);
             return true;
         }
 
@@ -156,9 +156,9 @@ namespace JsonUtils
             {
                 if (!(this._object is JArray)) return null;
                 // Reading Current before MoveNext uses index -1 and throws.
-                var jObject = (this._object as JArray)[this._index];
-                if (jObject is JValue) return GetValue(jObject);
-                return new JsonObject(jObject);
+                var token = (this._object as JArray)[this._index];
+                if (token is JValue) return GetValue(token);
+                return new JsonObject(token);
             }
         }
 
