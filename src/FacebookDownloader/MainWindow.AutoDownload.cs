@@ -41,12 +41,8 @@ namespace FacebookDownloader
             string? downloadLogPath = null;
             try
             {
-                // Falls back to UserProfile\Downloads when no download root is set. The log then
-                // goes to <root>\Facebook\autodownload_log.txt.
-                var dr = this.downloadRoot;
-                if (dr == null)
-                    dr = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-                downloadLogPath = Path.Combine(dr, "Facebook", "autodownload_log.txt");
+                // The log goes to autodownload_log.txt in the save folder, <root>\Facebook.
+                downloadLogPath = Path.Combine(SaveFolder(), "autodownload_log.txt");
                 // If the folder cannot be created, the path is still kept. Later appends can then
                 // fail, but they are caught and only reported on the console.
                 try { Directory.CreateDirectory(Path.GetDirectoryName(downloadLogPath)); } catch { }
@@ -247,7 +243,7 @@ namespace FacebookDownloader
                                 string? saved = null;
                                 try { status = Dispatcher.Invoke(() => cachedDownloadStatus); } catch { }
                                 try { saved = Dispatcher.Invoke(() => cachedSavedPath); } catch { }
-                                bool ok = !string.IsNullOrEmpty(status) && (status.IndexOf("Download Complete", StringComparison.OrdinalIgnoreCase) >= 0 || status.IndexOf("already downloaded", StringComparison.OrdinalIgnoreCase) >= 0);
+                                bool ok = IsSuccessfulDownloadStatus(status);
                                 if (ok && !string.IsNullOrEmpty(saved))
                                 {
                                     downloadSucceeded = true;
@@ -267,7 +263,7 @@ namespace FacebookDownloader
                             // so a run of three failed tries is still judged on the latest state.
                             try { savedPath = Dispatcher.Invoke(() => cachedSavedPath); } catch { savedPath = null; }
                             try { finalStatus = Dispatcher.Invoke(() => cachedDownloadStatus); } catch { finalStatus = null; }
-                            bool okFinal = !string.IsNullOrEmpty(finalStatus) && (finalStatus.IndexOf("Download Complete", StringComparison.OrdinalIgnoreCase) >= 0 || finalStatus.IndexOf("already downloaded", StringComparison.OrdinalIgnoreCase) >= 0);
+                            bool okFinal = IsSuccessfulDownloadStatus(finalStatus);
                             // An "already downloaded" status for a path saved earlier in this run
                             // counts as a failure, because the path is already in the set.
                             if (!string.IsNullOrEmpty(savedPath) && okFinal && !savedFilesThisSession.Contains(savedPath))
